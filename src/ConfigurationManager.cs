@@ -23,7 +23,7 @@ namespace Pegasus.Scheduler
 
         #region Properties
 
-        public static bool ServiceStopping { get; private set; }
+        public static bool ServiceStopping { get; internal set; }
 
         public static string DBConnectionString { get; private set; }
 

@@ -53,7 +53,7 @@ namespace Pegasus.Scheduler.Messaging
 
             foreach (mshtml.IHTMLElement element in doc.images)
             {
-                string src = element.getAttribute("src");
+                string src = (string)element.getAttribute("src");
                 string pre = "cid:";
                 if (src.StartsWith(pre))
                 {

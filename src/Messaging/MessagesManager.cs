@@ -9,7 +9,6 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
-using Utils;
 
 namespace Pegasus.Scheduler.Messaging
 {
@@ -620,7 +619,7 @@ namespace Pegasus.Scheduler.Messaging
 
             foreach (mshtml.IHTMLElement element in doc.images)
             {
-                string src = element.getAttribute("src");
+                string src = (string)element.getAttribute("src");
      
                 string pre = "data:image/jpeg;base64,";
                 if (src.StartsWith(pre))
