@@ -47,8 +47,7 @@ namespace Pegasus.Scheduler
 
             File.WriteAllText(configFileName, configFileContents);
 
-            AsyncFullInitialize();
-            Thread.Sleep(5000);
+            FullInitialize();
 
             if (configured)
             {

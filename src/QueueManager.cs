@@ -35,7 +35,7 @@ namespace Pegasus.Scheduler
 
         internal static void DisableQueue()
         {
-            workerTimer.Change(intervalNever, intervalNever);
+            workerTimer?.Change(intervalNever, intervalNever);
         }
 
         private static void Run(object state)

@@ -119,7 +119,7 @@ namespace Pegasus.Scheduler
 
         internal static string ToSQL(DateTime value)
         {
-            return "'" + value.ToString("yyyy-MM-dd HH:mm:ss") + "'";
+            return "'" + value.ToString("yyyy-MM-ddTHH:mm:ss") + "'";
         }
     }
 }

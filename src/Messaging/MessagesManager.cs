@@ -459,6 +459,7 @@ namespace Pegasus.Scheduler.Messaging
                 catch (Exception ex)
                 {
                     creationErrors.Add(new CreationError(reference ?? "(no reference)", string.Format("{0} ({1})", ex.Message, Stage)));
+                    if (context.Entry(messageItem).State != System.Data.Entity.EntityState.Detached) // not yet added when ToAdd is missing
                     context.MessageItems.Remove(messageItem);
                 }
             }

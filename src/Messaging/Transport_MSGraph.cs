@@ -17,6 +17,7 @@ namespace Pegasus.Scheduler.Messaging
     private const string SettingItemTenantId = "TenantId";
     private const string SettingItemAppId = "AppId";
     private const string SettingItemClientSecret = "ClientSecret";
+    private const string SettingItemEndpoint = "Endpoint";
 
     private const string TokenURLTemplate = "https://login.microsoftonline.com/{tenant}/oauth2/v2.0/token";
     private const string GraphEmailToUserURLTemplate = "https://graph.microsoft.com/v1.0/users?$filter=mail eq '{fromAddress}' or proxyAddresses/any(c:c eq 'smtp:{fromAddress}')";
@@ -62,7 +63,7 @@ namespace Pegasus.Scheduler.Messaging
 
       if (!senderToUserIdLookup.TryGetValue(fromAddress.ToLowerInvariant(), out userId))
       {
-        string lookupUrl = GraphEmailToUserURLTemplate.Replace("{fromAddress}", fromAddress.Replace("'", "''"));
+        string lookupUrl = Address(GraphEmailToUserURLTemplate).Replace("{fromAddress}", fromAddress.Replace("'", "''"));
 
         var lookedup = RestHelpers.GetFromHttp(lookupUrl, tempToken ?? token).GetAwaiter().GetResult();
         if (!String.IsNullOrWhiteSpace(lookedup))
@@ -80,7 +81,7 @@ namespace Pegasus.Scheduler.Messaging
 
     private static OAuth2TokenResponse GetTokenFromEntra(string settingsTenantId, string settingsAppId, string settingsClientSecret)
     {
-      string token_url = TokenURLTemplate.Replace("{tenant}", settingsTenantId);
+      string token_url = Address(TokenURLTemplate).Replace("{tenant}", settingsTenantId);
       var content = new FormUrlEncodedContent(new[]
       {
         new KeyValuePair<string, string>("client_id", settingsAppId),
@@ -110,7 +111,7 @@ namespace Pegasus.Scheduler.Messaging
             {
               return "*Unknown From Email Address";
             }
-            string uri = GraphSendMailAsOtherURLTemplate.Replace("{graphUserId}", graphUserId);
+            string uri = Address(GraphSendMailAsOtherURLTemplate).Replace("{graphUserId}", graphUserId);
             var postResult = RestHelpers.PostToHttp(uri, content, token).Result;
             if (postResult.Contains("\"error\""))
             {
@@ -160,7 +161,7 @@ namespace Pegasus.Scheduler.Messaging
           {
             return "*Unknown From Email Address.";
           }
-          string uri = GraphSendMailAsOtherURLTemplate.Replace("{graphUserId}", graphUserId);
+          string uri = Address(GraphSendMailAsOtherURLTemplate).Replace("{graphUserId}", graphUserId);
           var postResult = RestHelpers.PostToHttp(uri, content, token).Result;
           if (postResult.Contains("\"error\""))
           {
@@ -177,6 +178,13 @@ namespace Pegasus.Scheduler.Messaging
         }
       }
       return responseContent;
+    }
+
+    // The Endpoint setting, when given, replaces both fixed hosts (sign-in and Graph).
+    private static string Address(string template)
+    {
+      string endpoint = SettingsManager.GetSetting(SettingGroup, SettingItemEndpoint);
+      return String.IsNullOrEmpty(endpoint) ? template : template.Replace("https://login.microsoftonline.com", endpoint).Replace("https://graph.microsoft.com", endpoint);
     }
 
     private string GetErrorFromPostResult(string postResult)

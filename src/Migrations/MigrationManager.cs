@@ -38,7 +38,7 @@ namespace Pegasus.Scheduler.Migrations
         /// </summary>
         public static bool ResetToEmptyDatabase()
         {
-            return PerformMigration("$InitialDatabase");
+            return PerformMigration(DbMigrator.InitialDatabase);
         }
         /// <summary>
         /// Apply a specific migration, or "$InitialDatabase" to revert back to an empty database

@@ -60,7 +60,7 @@ namespace Pegasus.Scheduler.Transformation
         /// </summary>
         internal static void DisableTransformations()
         {
-            workerTimer.Change(intervalNever, intervalNever);
+            workerTimer?.Change(intervalNever, intervalNever);
         }
 
         /// <summary>

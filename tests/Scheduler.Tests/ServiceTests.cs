@@ -77,7 +77,7 @@ namespace Pegasus.Scheduler.Tests
                 using (var context = new Context(connectionString))
                 {
                     var container = ((IObjectContextAdapter)context).ObjectContext.MetadataWorkspace.GetItems<EntityContainer>(DataSpace.SSpace).Single();
-                    model = container.BaseEntitySets.SelectMany(s => s.ElementType.Properties.Select(p => (s.Table ?? s.Name) + "." + p.Name)).ToList();
+                    model = container.BaseEntitySets.SelectMany(s => s.ElementType.Members.Select(p => (s.Table ?? s.Name) + "." + p.Name)).ToList();
                 }
                 const string columns = "SELECT table_name || '.' || column_name FROM information_schema.columns WHERE table_schema = 'dbo' AND table_name <> '__MigrationHistory'";
                 Assert.Equal(model.OrderBy(x => x), Columns(database, columns).OrderBy(x => x));

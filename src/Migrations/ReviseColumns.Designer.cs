@@ -1,0 +1,28 @@
+namespace Pegasus.Scheduler.Migrations
+{
+    using System.CodeDom.Compiler;
+    using System.Data.Entity.Migrations;
+    using System.Data.Entity.Migrations.Infrastructure;
+    using System.Resources;
+    
+    [GeneratedCode("EntityFramework.Migrations", "6.0.1-21010")]
+    public sealed partial class ReviseColumns : IMigrationMetadata
+    {
+        private readonly ResourceManager Resources = new ResourceManager(typeof(ReviseColumns));
+        
+        string IMigrationMetadata.Id
+        {
+            get { return "201404111132514_ReviseColumns"; }
+        }
+        
+        string IMigrationMetadata.Source
+        {
+            get { return null; }
+        }
+        
+        string IMigrationMetadata.Target
+        {
+            get { return Resources.GetString("Target"); }
+        }
+    }
+}
