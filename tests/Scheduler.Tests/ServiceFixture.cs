@@ -56,7 +56,7 @@ namespace Pegasus.Scheduler.Tests
 
         public static void DropDatabase(string database)
         {
-            using (var connection = new NpgsqlConnection("Host=/var/run/postgresql;Database=postgres;Pooling=false;Username=" + Environment.UserName))
+            using (var connection = new NpgsqlConnection("Host=/var/run/postgresql;Database=postgres;Pooling=false;Enlist=false;Username=" + Environment.UserName))
             {
                 connection.Open();
                 using (var command = new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{database}\" WITH (FORCE)", connection))

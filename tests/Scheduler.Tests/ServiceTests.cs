@@ -77,7 +77,7 @@ namespace Pegasus.Scheduler.Tests
                 using (var context = new Context(connectionString))
                 {
                     var container = ((IObjectContextAdapter)context).ObjectContext.MetadataWorkspace.GetItems<EntityContainer>(DataSpace.SSpace).Single();
-                    model = container.BaseEntitySets.SelectMany(s => s.ElementType.Members.Select(p => (s.Table ?? s.Name) + "." + p.Name)).ToList();
+                    model = container.BaseEntitySets.OfType<EntitySet>().SelectMany(s => s.ElementType.Properties.Select(p => (s.Table ?? s.Name) + "." + p.Name)).ToList();
                 }
                 const string columns = "SELECT table_name || '.' || column_name FROM information_schema.columns WHERE table_schema = 'dbo' AND table_name <> '__MigrationHistory'";
                 Assert.Equal(model.OrderBy(x => x), Columns(database, columns).OrderBy(x => x));
@@ -94,7 +94,7 @@ namespace Pegasus.Scheduler.Tests
         private static List<string> Columns(string database, string sql)
         {
             var result = new List<string>();
-            using (var connection = new NpgsqlConnection($"Host=/var/run/postgresql;Database={database};Username={Environment.UserName}"))
+            using (var connection = new NpgsqlConnection($"Host=/var/run/postgresql;Database={database};Enlist=false;Username={Environment.UserName}"))
             {
                 connection.Open();
                 using (var reader = new NpgsqlCommand(sql, connection).ExecuteReader())
