@@ -58,6 +58,9 @@ namespace Pegasus.Scheduler.SqlStandIn
 
         internal NpgsqlConnection Inner { get { return inner; } }
 
+        // No System.Transactions: Mono's ServiceHost.Open leaves an ambient transaction that nothing completes.
+        public override void EnlistTransaction(System.Transactions.Transaction transaction) { }
+
         public override string ConnectionString
         {
             get { return connectionString; }

@@ -107,22 +107,10 @@ namespace Pegasus.Scheduler.Tests
         [Fact]
         public void DebugSwitchFilesTurnLoggingOn()
         {
-            File.WriteAllText(Path.Combine(service.DataPath, "DebugMtd.txt"), "");
-            File.WriteAllText(Path.Combine(service.DataPath, "DebugDps.txt"), "");
-            typeof(CommandsManager).TypeInitializer.Invoke(null, null);
-            try
-            {
-                Run(false, "MtdVat.GetReturn", Params("nobody", "123456789", "PeriodKey", "24A1"));
-                Run(false, "Dps.Query", Dps("dps-log", "", "", ""));
-                Assert.Contains("GetReturn: E401=No VAT token for nobody", File.ReadAllText(Path.Combine(service.DataPath, "MtdLog.txt")));
-                Assert.Contains("DpsQuery: E401=Authentication failure", File.ReadAllText(Path.Combine(service.DataPath, "DpsLog.txt")));
-            }
-            finally
-            {
-                File.Delete(Path.Combine(service.DataPath, "DebugMtd.txt"));
-                File.Delete(Path.Combine(service.DataPath, "DebugDps.txt"));
-                typeof(CommandsManager).TypeInitializer.Invoke(null, null);
-            }
+            Run(false, "MtdVat.GetReturn", Params("nobody", "123456789", "PeriodKey", "24A1"));
+            Run(false, "Dps.Query", Dps("dps-log", "", "", ""));
+            Assert.Contains("GetReturn: E401=No VAT token for nobody", File.ReadAllText(Path.Combine(service.DataPath, "MtdLog.txt")));
+            Assert.Contains("DpsQuery: E401=Authentication failure", File.ReadAllText(Path.Combine(service.DataPath, "DpsLog.txt")));
         }
 
         private void SignIn(string identity)

@@ -1,11 +1,11 @@
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using MimeKit;
-using netDumbster.smtp;
 using Pegasus.Scheduler.EF;
 using Pegasus.Scheduler.Messaging;
 using Pegasus.Scheduler.Stubs;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -23,7 +23,7 @@ namespace Pegasus.Scheduler.Tests
     public class MessagingTests
     {
         private const string Jpeg = "/9j/4AAQSkZJRgABAQEASABIAAD/2wBDAP//////////////////////////////////////////////////////////////////////////////////////wgALCAABAAEBAREA/8QAFBABAAAAAAAAAAAAAAAAAAAAAP/aAAgBAQABPxA=";
-        private static readonly SimpleSmtpServer smtp = SimpleSmtpServer.Start(FreePort());
+        private static readonly SmtpSink smtp = new SmtpSink();
         private static readonly MSGraphStandIn graph = new MSGraphStandIn(FreePort(), "tenant1", "app1", "secret1",
             new Dictionary<string, string> { { "sales@firm.test", "user-42" } });
         private const string Later = "01/01/2099 00:00:00";
@@ -33,7 +33,7 @@ namespace Pegasus.Scheduler.Tests
         {
             this.service = service;
             Save("SMTP", "ServerName", "127.0.0.1");
-            Save("SMTP", "Port", smtp.Configuration.Port.ToString());
+            Save("SMTP", "Port", smtp.Port.ToString());
             Save("MSGraph", "TenantId", "tenant1");
             Save("MSGraph", "AppId", "app1");
             Save("MSGraph", "ClientSecret", "secret1");
@@ -41,7 +41,7 @@ namespace Pegasus.Scheduler.Tests
             Save("Messenger", "IntBusy", "1");
             Save("Messenger", "IntIdle", "1");
             Save("Email", "ServerType", "SMTP");
-            smtp.ClearReceivedEmail();
+            smtp.Messages = new ConcurrentQueue<string>();
         }
 
         [Fact]
@@ -109,7 +109,7 @@ namespace Pegasus.Scheduler.Tests
             Assert.Equal(string.Empty, service.Client.ResendMessages(batch + ",Q1"));
             Assert.Equal("0,0,0,1,0", service.Client.GetBatchStatusCounts(batch)); // only passed items are sent again
 
-            Save("SMTP", "Port", smtp.Configuration.Port.ToString());
+            Save("SMTP", "Port", smtp.Port.ToString());
             batch = Create(Control("N", "<To ref=\"Q2\"><Add>q@x.test</Add></To>"), new Dictionary<string, string> { { "Body", "<p>Q</p>" } });
             WaitFor(() => service.Client.GetBatchStatusCounts(batch), "0,0,1,0,0");
             Assert.Equal("*No items of that status in that batch", service.Client.GetBatchItems(batch, "F"));
@@ -162,8 +162,8 @@ namespace Pegasus.Scheduler.Tests
         [Fact]
         public void TestEmailSettingsSendByEachTransport()
         {
-            Assert.Equal("1", service.Client.TestEmailSettings("me@x.test", "Me", "Test 1", "you@x.test", "<p>t</p>", "127.0.0.1", smtp.Configuration.Port, "", "", false));
-            var settings = new Dictionary<string, string> { { "Transport", "SMTP" }, { "ServerName", "127.0.0.1" }, { "Port", smtp.Configuration.Port.ToString() }, { "UserName", "" }, { "Password", "" }, { "SSL", "False" } };
+            Assert.Equal("1", service.Client.TestEmailSettings("me@x.test", "Me", "Test 1", "you@x.test", "<p>t</p>", "127.0.0.1", smtp.Port, "", "", false));
+            var settings = new Dictionary<string, string> { { "Transport", "SMTP" }, { "ServerName", "127.0.0.1" }, { "Port", smtp.Port.ToString() }, { "UserName", "" }, { "Password", "" }, { "SSL", "False" } };
             Assert.Equal("1", service.Client.TestEmailSettings2("me@x.test", "Me", "Test 2", "you@x.test", "<p>t</p>", settings));
             WaitFor(() => Received().Count(m => m.Subject.StartsWith("Test ")), 2);
             settings["ServerName"] = "";
@@ -213,7 +213,8 @@ namespace Pegasus.Scheduler.Tests
         [InlineData(null, MailPriority.Normal)]
         public void PrepareMessageSplitsRecipientsSetsPriorityAndLinksCidImages(string priority, MailPriority expected)
         {
-            File.WriteAllBytes(Path.Combine(Utilities.GetWorkingPath("Images"), "Cid-ABC1.jpg"), Convert.FromBase64String(Jpeg));
+            string image = Path.Combine(Utilities.GetWorkingPath("Images"), "Cid-ABC1.jpg");
+            if (!File.Exists(image)) File.WriteAllBytes(image, Convert.FromBase64String(Jpeg));
             using (var mail = new MailMessage())
             {
                 MessageUtilities.PrepareMessage("me@x.test", "", "a@x.test; b@x.test", "c@x.test;d@x.test", "S", "<img src=\"cid:ABC1\"><img src=\"x.png\">", priority, null, mail);
@@ -271,7 +272,7 @@ namespace Pegasus.Scheduler.Tests
         private void Save(string group, string name, string value) => service.Client.SaveSetting(group, name, value);
 
         private static List<MimeMessage> Received() =>
-            smtp.ReceivedEmail.Select(m => MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(m.Data)))).ToList();
+            smtp.Messages.Select(m => MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(m)))).ToList();
 
         private static byte[] Bytes(MimeMessage message, string name)
         {
@@ -298,6 +299,41 @@ namespace Pegasus.Scheduler.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+    }
+
+    /// <summary>A plain SMTP receiver on 127.0.0.1 that keeps each message's DATA as sent.</summary>
+    internal class SmtpSink
+    {
+        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        public ConcurrentQueue<string> Messages = new ConcurrentQueue<string>();
+        public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+
+        public SmtpSink()
+        {
+            listener.Start();
+            new Thread(() => { while (true) try { Serve(listener.AcceptTcpClient()); } catch (IOException) { } }) { IsBackground = true }.Start();
+        }
+
+        private void Serve(TcpClient client)
+        {
+            using (client)
+            using (var reader = new StreamReader(client.GetStream(), Encoding.UTF8))
+            using (var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
+            {
+                writer.WriteLine("220 sink");
+                for (string line = reader.ReadLine(); line != null && !line.StartsWith("QUIT"); line = reader.ReadLine())
+                {
+                    if (!line.StartsWith("DATA")) { writer.WriteLine("250 OK"); continue; }
+                    writer.WriteLine("354 go on");
+                    var data = new StringBuilder();
+                    for (line = reader.ReadLine(); line != "." && line != null; line = reader.ReadLine())
+                        data.Append(line.StartsWith(".") ? line.Substring(1) : line).Append("\r\n");
+                    Messages.Enqueue(data.ToString());
+                    writer.WriteLine("250 queued");
+                }
+                writer.WriteLine("221 bye");
+            }
         }
     }
 }

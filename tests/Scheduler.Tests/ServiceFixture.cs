@@ -36,6 +36,8 @@ namespace Pegasus.Scheduler.Tests
             File.Delete(Path.Combine(Utilities.GetEXEDirectory(), "ServiceConfig.xml"));
             DropDatabase(Database);
             WriteLegacyTasks();
+            File.WriteAllText(Path.Combine(DataPath, "DebugMtd.txt"), "");
+            File.WriteAllText(Path.Combine(DataPath, "DebugDps.txt"), "");
 
             Program.Start(true);
 
