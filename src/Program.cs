@@ -35,7 +35,7 @@ namespace Pegasus.Scheduler
         internal static void Start(bool inConsole)
         {
             consoleMode = inConsole;
-            ConfigurationManager.FullInitialize();
+            ConfigurationManager.AsyncFullInitialize();
             WriteToEventLog($"Scheduler {ConfigurationManager.FullVersionNumber} built {ConfigurationManager.BuiltDateTimeFormatted} started. "
                 + CommunicationsManager.SummaryForLog() + " net.tcp:51920/PSc", EventLogEntryType.Information);
         }
@@ -75,7 +75,6 @@ namespace Pegasus.Scheduler
             if (consoleMode)
             {
                 Console.WriteLine($"{DateTime.Now:G} {type}: {message}");
-                return;
             }
             try
             {

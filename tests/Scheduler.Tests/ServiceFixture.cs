@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.ServiceModel;
+using System.Threading;
 using Xunit;
 
 namespace Pegasus.Scheduler.Tests
@@ -23,7 +24,7 @@ namespace Pegasus.Scheduler.Tests
 
         private readonly ChannelFactory<ISchedulerMessage> factory;
 
-        public ISchedulerMessage Client { get; }
+        public ISchedulerMessage Client { get; private set; }
         public string DataPath { get; }
         public bool ConfiguredAtStart { get; }
         public bool SaveConfigurationResult { get; }
@@ -45,9 +46,20 @@ namespace Pegasus.Scheduler.Tests
             binding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
             binding.ReaderQuotas.MaxArrayLength = int.MaxValue;
             factory = new ChannelFactory<ISchedulerMessage>(binding, $"net.tcp://{Environment.MachineName}:51920/PSc");
-            Client = factory.CreateChannel();
-
-            ConfiguredAtStart = Client.IsConfigured();
+            // The start opens the channel a moment later, as a service start does.
+            for (int tries = 1; ; tries++)
+            {
+                try
+                {
+                    Client = factory.CreateChannel();
+                    ConfiguredAtStart = Client.IsConfigured();
+                    break;
+                }
+                catch (Exception) when (tries < 30)
+                {
+                    Thread.Sleep(1000);
+                }
+            }
             SaveConfigurationResult = Client.SaveConfiguration(ConfigFor(Database));
         }
 
