@@ -95,10 +95,16 @@ namespace Pegasus.Scheduler.Tests
                 $"<Tasks><Task name=\"{LegacyTask}\"><Run when=\"01/02/2020 09:30:00\" fail=\"0\" warn=\"1\" pass=\"3\" results=\"Done\" report=\"*inline\"/></Task></Tasks>");
         }
 
+        /// <summary>
+        /// Stops the service as its stop does; a stop that leaves the channel open or the
+        /// messenger unaware fails the run.
+        /// </summary>
         public void Dispose()
         {
-            factory.Abort();
             Program.Stop();
+            Assert.True(ConfigurationManager.ServiceStopping);
+            Assert.ThrowsAny<Exception>(() => factory.CreateChannel().TestConnection());
+            factory.Abort();
         }
     }
 }
