@@ -1,8 +1,11 @@
 #!/usr/bin/env bash
-# Installs what is needed, builds the service and starts it in console mode (Enter stops it).
+# Installs what is needed, builds the service and its stand-ins (Taskrunner, BuildRunner, MSGraph)
+# and starts the service in console mode (Enter stops it).
 set -e
 cd "$(dirname "$0")/.."
 bash scripts/install.sh
-dotnet build src/Scheduler.csproj -nologo -v q -clp:ErrorsOnly
+for project in src/Scheduler.csproj stubs/*/*.csproj; do
+  dotnet build "$project" -nologo -v q -clp:ErrorsOnly
+done
 cd src/bin/Debug/net48
 exec mono Pegasus.Scheduler.exe console

@@ -460,7 +460,9 @@ namespace Pegasus.Scheduler.Messaging
                 {
                     creationErrors.Add(new CreationError(reference ?? "(no reference)", string.Format("{0} ({1})", ex.Message, Stage)));
                     if (context.Entry(messageItem).State != System.Data.Entity.EntityState.Detached) // not yet added when ToAdd is missing
-                    context.MessageItems.Remove(messageItem);
+                    {
+                        context.MessageItems.Remove(messageItem);
+                    }
                 }
             }
         }

@@ -99,6 +99,7 @@ namespace Pegasus.Scheduler.Messaging
       var responseContent = "";
 
       using (var mail = new MailMessage())
+      using (mail.Attachments) // Mono's MailMessage.Dispose leaves the attachments' files open
       {
         MessageUtilities.PrepareMessage(senderAddress, senderDisplay, recipientsTo, recipientsCC, subject, body, priority, attachments, mail);
         try

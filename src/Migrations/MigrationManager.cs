@@ -33,7 +33,7 @@ namespace Pegasus.Scheduler.Migrations
         }
 
         /// <summary>
-        /// Migrating to "$InitialDatabase" rolls back every applied migration, leaving no schema
+        /// Migrating to DbMigrator.InitialDatabase rolls back every applied migration, leaving no schema
         /// tables.
         /// </summary>
         public static bool ResetToEmptyDatabase()
@@ -41,7 +41,7 @@ namespace Pegasus.Scheduler.Migrations
             return PerformMigration(DbMigrator.InitialDatabase);
         }
         /// <summary>
-        /// Apply a specific migration, or "$InitialDatabase" to revert back to an empty database
+        /// Apply a specific migration, or DbMigrator.InitialDatabase to revert back to an empty database
         /// </summary>
         /// <param name="migrationId"></param>
         /// <returns>True if successful</returns>

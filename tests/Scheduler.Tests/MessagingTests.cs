@@ -25,7 +25,7 @@ namespace Pegasus.Scheduler.Tests
         private const string Jpeg = "/9j/4AAQSkZJRgABAQEASABIAAD/2wBDAP//////////////////////////////////////////////////////////////////////////////////////wgALCAABAAEBAREA/8QAFBABAAAAAAAAAAAAAAAAAAAAAP/aAAgBAQABPxA=";
         private static readonly SmtpSink smtp = new SmtpSink();
         private static readonly MSGraphStandIn graph = new MSGraphStandIn(FreePort(), "tenant1", "app1", "secret1",
-            new Dictionary<string, string> { { "sales@firm.test", "user-42" } });
+            new Dictionary<string, string> { { "sales@firm.test", "user-42" } }, Path.Combine(Path.GetTempPath(), "graph-" + Guid.NewGuid().ToString("N")));
         private const string Later = "01/01/2099 00:00:00";
         private readonly ServiceFixture service;
 
@@ -75,6 +75,11 @@ namespace Pegasus.Scheduler.Tests
             string cid = System.Text.RegularExpressions.Regex.Match(alice.HtmlBody, "src=\"cid:([0-9A-F]+)\"").Groups[1].Value;
             Assert.Contains(alice.BodyParts, p => p.ContentId == cid);
             Assert.Contains("Dear Bob", Received().Single(m => m.Subject == "For Bob").HtmlBody);
+
+            // The same inline image in a later batch: the first send has let go of its file.
+            batch = Create(Control("N", "<To ref=\"A2\"><Add>a2@x.test</Add></To>"), contents);
+            WaitFor(() => service.Client.GetBatchStatusCounts(batch), "0,0,1,0,0");
+            Assert.Contains(Received().Single(m => m.To.Mailboxes.First().Address == "a2@x.test").BodyParts, p => p.ContentId == cid);
         }
 
         [Fact]
@@ -82,14 +87,14 @@ namespace Pegasus.Scheduler.Tests
         {
             Save("Email", "ServerType", "MSGraph");
             string to = "<To ref=\"G1\"><Add>e@x.test</Add><CC>f@x.test</CC>" + Attach("pdf", "pdf", "file:" + WritePdf(), "locked.pdf", "0", Encrypt("Pw1")) + "</To>";
-            int before = graph.Sent.Count;
+            string[] before = Directory.GetFiles(graph.Folder);
             int batch = Create(Control("L", to, sender: "sales@firm.test"), new Dictionary<string, string> { { "Body", "<p>Hi</p>" } },
                 new Dictionary<string, byte[]> { { "common.txt", Encoding.UTF8.GetBytes("shared") } });
             WaitFor(() => service.Client.GetBatchStatusCounts(batch), "0,0,1,0,0");
 
-            var sent = graph.Sent.Skip(before).Single();
-            Assert.Equal("user-42", sent.Key);
-            MimeMessage message = MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(sent.Value)));
+            string sent = Directory.GetFiles(graph.Folder).Except(before).Single();
+            Assert.StartsWith("user-42-", Path.GetFileName(sent));
+            MimeMessage message = MimeMessage.Load(sent);
             Assert.Equal("f@x.test", message.Cc.Mailboxes.Single().Address);
             Assert.Equal(XMessagePriority.Low, message.XPriority);
             Assert.Equal("shared", Text(message, "common.txt"));
@@ -170,9 +175,9 @@ namespace Pegasus.Scheduler.Tests
             Assert.Equal("*No email server defined. ", service.Client.TestEmailSettings2("me@x.test", "Me", "Test 3", "you@x.test", "<p>t</p>", settings));
 
             settings = new Dictionary<string, string> { { "Transport", "MSGraph" }, { "TenantId", "tenant1" }, { "AppId", "app1" }, { "ClientSecret", "secret1" } };
-            int before = graph.Sent.Count;
+            string[] before = Directory.GetFiles(graph.Folder);
             Assert.Equal("1", service.Client.TestEmailSettings2("sales@firm.test", "Sales", "Graph test", "you@x.test", "<p>t</p>", settings));
-            Assert.Contains("Subject: Graph test", graph.Sent.Skip(before).Single().Value);
+            Assert.Contains("Subject: Graph test", File.ReadAllText(Directory.GetFiles(graph.Folder).Except(before).Single()));
             Assert.Equal("*Unknown From Email Address.", service.Client.TestEmailSettings2("nobody@firm.test", "", "Graph test", "you@x.test", "<p>t</p>", settings));
             settings["ClientSecret"] = "wrong";
             Assert.Equal("*Unable to authenticate. Are the settings correct?", service.Client.TestEmailSettings2("sales@firm.test", "", "s", "you@x.test", "<p>t</p>", settings));

@@ -1,11 +1,13 @@
 // Stand-in for Microsoft Entra sign-in and Graph mail, which can't be reached here: a small HTTP
 // server on 127.0.0.1 answering the three calls Transport_MSGraph makes (client-credentials token,
-// user lookup by address, sendMail). It keeps every MIME message it is given. The transport is
-// pointed at it with the MSGraph setting "Endpoint" (e.g. http://127.0.0.1:port).
+// user lookup by address, sendMail). It writes every MIME message it is given to its folder as
+// <sending user id>-<guid>.eml. The transport is pointed at it with the MSGraph setting "Endpoint".
+//   MSGraph.exe <port> <tenant id> <app id> <client secret> <address>=<user id> ...
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -21,13 +23,23 @@ namespace Pegasus.Scheduler.Stubs
         private readonly Dictionary<string, string> users; // address -> user id
         private readonly ConcurrentDictionary<string, bool> tokens = new ConcurrentDictionary<string, bool>();
 
-        /// <summary>Messages received by sendMail: the sending user id and the decoded MIME text.</summary>
-        public ConcurrentQueue<KeyValuePair<string, string>> Sent { get; } = new ConcurrentQueue<KeyValuePair<string, string>>();
+        /// <summary>Where the messages received by sendMail are written.</summary>
+        public string Folder { get; }
 
         public string Endpoint { get; }
 
-        public MSGraphStandIn(int port, string tenantId, string appId, string clientSecret, Dictionary<string, string> users)
+        private static void Main(string[] args)
         {
+            var users = args.Skip(4).Select(x => x.Split('=')).ToDictionary(x => x[0], x => x[1]);
+            var standIn = new MSGraphStandIn(int.Parse(args[0]), args[1], args[2], args[3], users, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Sent"));
+            Console.WriteLine("Graph stand-in at " + standIn.Endpoint + ", messages written to " + standIn.Folder + "; Ctrl+C stops it");
+            Thread.Sleep(Timeout.Infinite);
+        }
+
+        public MSGraphStandIn(int port, string tenantId, string appId, string clientSecret, Dictionary<string, string> users, string folder)
+        {
+            Folder = folder;
+            Directory.CreateDirectory(folder);
             this.tenantId = tenantId;
             this.appId = appId;
             this.clientSecret = clientSecret;
@@ -94,7 +106,7 @@ namespace Pegasus.Scheduler.Stubs
                     Reply(context.Response, 404, Error("ErrorInvalidUser", "The requested user '" + userId + "' is invalid."));
                     return;
                 }
-                Sent.Enqueue(new KeyValuePair<string, string>(userId, Encoding.UTF8.GetString(Convert.FromBase64String(body))));
+                File.WriteAllBytes(Path.Combine(Folder, userId + "-" + Guid.NewGuid().ToString("N") + ".eml"), Convert.FromBase64String(body));
                 Reply(context.Response, 202, string.Empty);
                 return;
             }
