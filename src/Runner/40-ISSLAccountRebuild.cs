@@ -31,19 +31,21 @@ namespace Pegasus.Scheduler.Runner
             string company;
 
             // Overwrites Tasks.ini; it is the same file the other workers write.
-            TextWriter tw = new StreamWriter(fileName);
-
-            foreach (string sysComp in companies)
+            using (TextWriter tw = new StreamWriter(fileName))
             {
-                companySystem = Int32.Parse(sysComp.Substring(0, 2));
-                company = sysComp.Substring(2, 1);
 
-                WriteTask(tw, taskNo, companySystem, company);
+                foreach (string sysComp in companies)
+                {
+                    companySystem = Int32.Parse(sysComp.Substring(0, 2));
+                    company = sysComp.Substring(2, 1);
 
-                taskNo++;
+                    WriteTask(tw, taskNo, companySystem, company);
+
+                    taskNo++;
+                }
+
+                tw.Close();
             }
-
-            tw.Close();
         }
 
         private void WriteTask(TextWriter tw, int taskNo, int system, string company)
@@ -82,19 +84,21 @@ namespace Pegasus.Scheduler.Runner
 
             // Overwrites Tasks.ini, which is shared with the other workers, before the runner
             // starts.
-            TextWriter tw = new StreamWriter(fileName);
-
-            foreach (string sysComp in companies)
+            using (TextWriter tw = new StreamWriter(fileName))
             {
-                companySystem = Int32.Parse(sysComp.Substring(0, 2));
-                company = sysComp.Substring(2, 1);
 
-                WriteTask(tw, taskNo, companySystem, company);
+                foreach (string sysComp in companies)
+                {
+                    companySystem = Int32.Parse(sysComp.Substring(0, 2));
+                    company = sysComp.Substring(2, 1);
 
-                taskNo++;
+                    WriteTask(tw, taskNo, companySystem, company);
+
+                    taskNo++;
+                }
+
+                tw.Close();
             }
-
-            tw.Close();
         }
 
         private void WriteTask(TextWriter tw, int taskNo, int system, string company)

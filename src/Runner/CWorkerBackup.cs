@@ -47,64 +47,66 @@ namespace Pegasus.Scheduler.Runner
             int companySystem;
             string company;
             // Overwrites the shared Tasks.ini.
-            TextWriter tw = new StreamWriter(fileName);
-
-            string companyList = string.Empty;
-
-            foreach (string sysComp in companies)
+            using (TextWriter tw = new StreamWriter(fileName))
             {
-                companySystem = Int32.Parse(sysComp.Substring(0, 2));
-                company = sysComp.Substring(2, 1);
 
-                // A new system value closes the current group by writing its section, then starts
-                // an empty list.
-                if (companySystem != system)
+                string companyList = string.Empty;
+
+                foreach (string sysComp in companies)
                 {
-                    if (system != -1)
+                    companySystem = Int32.Parse(sysComp.Substring(0, 2));
+                    company = sysComp.Substring(2, 1);
+
+                    // A new system value closes the current group by writing its section, then starts
+                    // an empty list.
+                    if (companySystem != system)
                     {
-                        tw.WriteLine(string.Format("[Task{0}]", taskNo));
-                        tw.WriteLine(string.Format("Name=Backup"));
-                        tw.WriteLine(string.Format("System={0}", system));
-                        tw.WriteLine(string.Format("Companies={0}", companyList));
-                        tw.WriteLine(string.Format("PDM={0}", includePDM));
-                        tw.WriteLine(string.Format("PDF={0}", includePDF));
-                        tw.WriteLine(string.Format("SPOOL={0}", includeSpool));
-                        tw.WriteLine(string.Format("EMAIL={0}", includeEmail));
-                        tw.WriteLine(string.Format("SPM={0}", includeSPM));
-                        tw.WriteLine(string.Format("XLS={0}", includeXLS));
-                        tw.WriteLine(string.Format("BackupTo={0}", backupTo));
-                        // The AppUser parameter is written under the key UserName.
-                        tw.WriteLine(string.Format("UserName={0}", userName));
-                        taskNo++;
+                        if (system != -1)
+                        {
+                            tw.WriteLine(string.Format("[Task{0}]", taskNo));
+                            tw.WriteLine(string.Format("Name=Backup"));
+                            tw.WriteLine(string.Format("System={0}", system));
+                            tw.WriteLine(string.Format("Companies={0}", companyList));
+                            tw.WriteLine(string.Format("PDM={0}", includePDM));
+                            tw.WriteLine(string.Format("PDF={0}", includePDF));
+                            tw.WriteLine(string.Format("SPOOL={0}", includeSpool));
+                            tw.WriteLine(string.Format("EMAIL={0}", includeEmail));
+                            tw.WriteLine(string.Format("SPM={0}", includeSPM));
+                            tw.WriteLine(string.Format("XLS={0}", includeXLS));
+                            tw.WriteLine(string.Format("BackupTo={0}", backupTo));
+                            // The AppUser parameter is written under the key UserName.
+                            tw.WriteLine(string.Format("UserName={0}", userName));
+                            taskNo++;
+                        }
+
+                        system = companySystem;
+                        companyList = string.Empty;
                     }
 
-                    system = companySystem;
-                    companyList = string.Empty;
+                    companyList += company;
                 }
 
-                companyList += company;
-            }
+                // The final group is only written here, after the loop; removing this block drops the
+                // last system's companies.
+                if (companyList != string.Empty)
+                {
+                    tw.WriteLine(string.Format("[Task{0}]", taskNo));
+                    tw.WriteLine(string.Format("Name=Backup"));
+                    tw.WriteLine(string.Format("System={0}", system));
+                    tw.WriteLine(string.Format("Companies={0}", companyList));
+                    tw.WriteLine(string.Format("PDM={0}", includePDM));
+                    tw.WriteLine(string.Format("PDF={0}", includePDF));
+                    tw.WriteLine(string.Format("SPOOL={0}", includeSpool));
+                    tw.WriteLine(string.Format("EMAIL={0}", includeEmail));
+                    tw.WriteLine(string.Format("SPM={0}", includeSPM));
+                    tw.WriteLine(string.Format("XLS={0}", includeXLS));
+                    tw.WriteLine(string.Format("BackupTo={0}", backupTo));
+                    tw.WriteLine(string.Format("UserName={0}", userName));
+                    taskNo++;
+                }
 
-            // The final group is only written here, after the loop; removing this block drops the
-            // last system's companies.
-            if (companyList != string.Empty)
-            {
-                tw.WriteLine(string.Format("[Task{0}]", taskNo));
-                tw.WriteLine(string.Format("Name=Backup"));
-                tw.WriteLine(string.Format("System={0}", system));
-                tw.WriteLine(string.Format("Companies={0}", companyList));
-                tw.WriteLine(string.Format("PDM={0}", includePDM));
-                tw.WriteLine(string.Format("PDF={0}", includePDF));
-                tw.WriteLine(string.Format("SPOOL={0}", includeSpool));
-                tw.WriteLine(string.Format("EMAIL={0}", includeEmail));
-                tw.WriteLine(string.Format("SPM={0}", includeSPM));
-                tw.WriteLine(string.Format("XLS={0}", includeXLS));
-                tw.WriteLine(string.Format("BackupTo={0}", backupTo));
-                tw.WriteLine(string.Format("UserName={0}", userName));
-                taskNo++;
+                tw.Close();
             }
-
-            tw.Close();
         }
     }
 }

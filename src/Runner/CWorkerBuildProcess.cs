@@ -102,11 +102,12 @@ namespace Pegasus.Scheduler.Runner
 
             try
             {
-                RegistryKey r = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-                r = r.OpenSubKey(@"SOFTWARE\Pegasus\Builder");
-
-                if (r != null)
-                    result = r.GetValue(registryValue).ToString();
+                using (RegistryKey b = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+                using (RegistryKey r = b.OpenSubKey(@"SOFTWARE\Pegasus\Builder"))
+                {
+                    if (r != null)
+                        result = r.GetValue(registryValue).ToString();
+                }
             }
             catch { }
 

@@ -53,22 +53,24 @@ namespace Pegasus.Scheduler.Runner
             string company;
 
             // The StreamWriter replaces any existing file; if parsing throws partway, the writer
-            // is left open and the file holds only the sections written so far.
-            TextWriter tw = new StreamWriter(fileName);
-
-            foreach (string sysComp in companies)
+            // is closed and the file holds only the sections written so far.
+            using (TextWriter tw = new StreamWriter(fileName))
             {
-                companySystem = Int32.Parse(sysComp.Substring(0, 2));
-                company = sysComp.Substring(2, 1);
 
-                WriteTask(tw, taskNo, companySystem, company, compressBF, blockPostingFromNL, blockPostingFromSL,
-                          blockPostingFromPL, blockPostingFromPay, blockPostingFromStock, blockPostingFromFA, 
-                          continueWithUntransferredTransactions, processingDate);
+                foreach (string sysComp in companies)
+                {
+                    companySystem = Int32.Parse(sysComp.Substring(0, 2));
+                    company = sysComp.Substring(2, 1);
 
-                taskNo++;
+                    WriteTask(tw, taskNo, companySystem, company, compressBF, blockPostingFromNL, blockPostingFromSL,
+                              blockPostingFromPL, blockPostingFromPay, blockPostingFromStock, blockPostingFromFA, 
+                              continueWithUntransferredTransactions, processingDate);
+
+                    taskNo++;
+                }
+
+                tw.Close();
             }
-
-            tw.Close();
         }
 
         private void WriteTask(TextWriter tw, int taskNo, int system, string company, string compressBF, string blockPostingFromNL,

@@ -34,19 +34,21 @@ namespace Pegasus.Scheduler.Runner
             int companySystem;
             string company;
 
-            TextWriter tw = new StreamWriter(fileName);
-
-            foreach (string sysComp in companies)
+            using (TextWriter tw = new StreamWriter(fileName))
             {
-                companySystem = Int32.Parse(sysComp.Substring(0, 2));
-                company = sysComp.Substring(2, 1);
 
-                WriteTask(tw, taskNo, companySystem, company, useDefaultDays, retainDays);
+                foreach (string sysComp in companies)
+                {
+                    companySystem = Int32.Parse(sysComp.Substring(0, 2));
+                    company = sysComp.Substring(2, 1);
 
-                taskNo++;
+                    WriteTask(tw, taskNo, companySystem, company, useDefaultDays, retainDays);
+
+                    taskNo++;
+                }
+
+                tw.Close();
             }
-
-            tw.Close();
         }
 
         private void WriteTask(TextWriter tw, int taskNo, int system, string company, string useDefaultDays, string retainDays)

@@ -41,20 +41,22 @@ namespace Pegasus.Scheduler.Runner
             string company;
 
             // Replaces any earlier Tasks.ini in DataPath.
-            TextWriter tw = new StreamWriter(fileName);
-
-            foreach (string sysComp in companies)
+            using (TextWriter tw = new StreamWriter(fileName))
             {
-                companySystem = Int32.Parse(sysComp.Substring(0, 2));
-                company = sysComp.Substring(2, 1);
 
-                WriteTask(tw, taskNo, companySystem, company, zeroiseTurnover, blockPostingToNL, 
-                    completedDiary, lapsedDiary, periodEndDate);
+                foreach (string sysComp in companies)
+                {
+                    companySystem = Int32.Parse(sysComp.Substring(0, 2));
+                    company = sysComp.Substring(2, 1);
 
-                taskNo++;
+                    WriteTask(tw, taskNo, companySystem, company, zeroiseTurnover, blockPostingToNL, 
+                        completedDiary, lapsedDiary, periodEndDate);
+
+                    taskNo++;
+                }
+
+                tw.Close();
             }
-
-            tw.Close();
         }
 
         private void WriteTask(TextWriter tw, int taskNo, int system, string company, 

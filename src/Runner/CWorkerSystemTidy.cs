@@ -41,39 +41,41 @@ namespace Pegasus.Scheduler.Runner
             int taskNo = 1;
 
             // Each entry such as "04D" gives system 4, company "D"; malformed entries throw and
-            // leave the writer open.
+            // the writer is closed.
             string[] companies = sysCompList.Split(',');
 
             int companySystem;
             string company;
-            TextWriter tw = new StreamWriter(fileName);
-
-            foreach (string sysComp in companies)
+            using (TextWriter tw = new StreamWriter(fileName))
             {
-                companySystem = Int32.Parse(sysComp.Substring(0, 2));
-                company = sysComp.Substring(2, 1);
-                tw.WriteLine(string.Format("[Task{0}]", taskNo));
-                tw.WriteLine("Name=SystemTidy");
-                tw.WriteLine(string.Format("System={0}", companySystem));
-                tw.WriteLine(string.Format("Company={0}", company));
-                tw.WriteLine(string.Format("SystemFiles={0}", sysFiles));
-                tw.WriteLine(string.Format("SpoolFiles={0}", spoolFiles));
-                tw.WriteLine(string.Format("TempFiles={0}", tempFiles));
-                tw.WriteLine(string.Format("EventLog={0}", eventLog));
-                // Keys are written in a fixed order that differs from the parameter order, e.g.
-                // ClearMessages before EventLogDate. The INI key names carry the meaning, not
-                // their position.
-                tw.WriteLine(string.Format("ClearMessages={0}", clearMessages));
-                tw.WriteLine(string.Format("EventLogDate={0}", eventLogDate));
-                tw.WriteLine(string.Format("ExchangeRateFiles={0}", exchRateFiles));
-                // The VAT option is written under the key TaxFiles.
-                tw.WriteLine(string.Format("TaxFiles={0}", vatFiles));
-                tw.WriteLine(string.Format("Notes={0}", notes));
-                tw.WriteLine(string.Format("DeleteTaxHistoryDate={0}", taxHistoryDate));
-                taskNo++;
-            }
 
-            tw.Close();
+                foreach (string sysComp in companies)
+                {
+                    companySystem = Int32.Parse(sysComp.Substring(0, 2));
+                    company = sysComp.Substring(2, 1);
+                    tw.WriteLine(string.Format("[Task{0}]", taskNo));
+                    tw.WriteLine("Name=SystemTidy");
+                    tw.WriteLine(string.Format("System={0}", companySystem));
+                    tw.WriteLine(string.Format("Company={0}", company));
+                    tw.WriteLine(string.Format("SystemFiles={0}", sysFiles));
+                    tw.WriteLine(string.Format("SpoolFiles={0}", spoolFiles));
+                    tw.WriteLine(string.Format("TempFiles={0}", tempFiles));
+                    tw.WriteLine(string.Format("EventLog={0}", eventLog));
+                    // Keys are written in a fixed order that differs from the parameter order, e.g.
+                    // ClearMessages before EventLogDate. The INI key names carry the meaning, not
+                    // their position.
+                    tw.WriteLine(string.Format("ClearMessages={0}", clearMessages));
+                    tw.WriteLine(string.Format("EventLogDate={0}", eventLogDate));
+                    tw.WriteLine(string.Format("ExchangeRateFiles={0}", exchRateFiles));
+                    // The VAT option is written under the key TaxFiles.
+                    tw.WriteLine(string.Format("TaxFiles={0}", vatFiles));
+                    tw.WriteLine(string.Format("Notes={0}", notes));
+                    tw.WriteLine(string.Format("DeleteTaxHistoryDate={0}", taxHistoryDate));
+                    taskNo++;
+                }
+
+                tw.Close();
+            }
         }
     }
 }

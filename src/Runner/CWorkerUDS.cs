@@ -38,55 +38,57 @@ namespace Pegasus.Scheduler.Runner
 
             int companySystem;
             string company;
-            TextWriter tw = new StreamWriter(fileName);
-
-            string companyList = string.Empty;
-
-            foreach (string sysComp in companies)
+            using (TextWriter tw = new StreamWriter(fileName))
             {
-                companySystem = Int32.Parse(sysComp.Substring(0, 2));
-                company = sysComp.Substring(2, 1);
 
-                // A change of system flushes the companies collected so far before starting a new
-                // list.
-                if (companySystem != system)
+                string companyList = string.Empty;
+
+                foreach (string sysComp in companies)
                 {
-                    if (system != -1)
+                    companySystem = Int32.Parse(sysComp.Substring(0, 2));
+                    company = sysComp.Substring(2, 1);
+
+                    // A change of system flushes the companies collected so far before starting a new
+                    // list.
+                    if (companySystem != system)
                     {
-                        tw.WriteLine(string.Format("[Task{0}]", taskNo));
-                        tw.WriteLine(string.Format("Name=UDS"));
-                        tw.WriteLine(string.Format("System={0}", system));
-                        tw.WriteLine(string.Format("Companies={0}", companyList));
-                        tw.WriteLine(string.Format("CopyPAYE={0}", copyPAYE));
-                        tw.WriteLine(string.Format("UpdatePDF={0}", updatePDF));
-                        tw.WriteLine(string.Format("ForceReindex={0}", forceReindex));
+                        if (system != -1)
+                        {
+                            tw.WriteLine(string.Format("[Task{0}]", taskNo));
+                            tw.WriteLine(string.Format("Name=UDS"));
+                            tw.WriteLine(string.Format("System={0}", system));
+                            tw.WriteLine(string.Format("Companies={0}", companyList));
+                            tw.WriteLine(string.Format("CopyPAYE={0}", copyPAYE));
+                            tw.WriteLine(string.Format("UpdatePDF={0}", updatePDF));
+                            tw.WriteLine(string.Format("ForceReindex={0}", forceReindex));
                         
-                        taskNo++;
-                    }
+                            taskNo++;
+                        }
                     
-                    system = companySystem;
-                    companyList = string.Empty;
+                        system = companySystem;
+                        companyList = string.Empty;
+                    }
+
+                    // Company characters are joined without separators, e.g. "AB".
+                    companyList += company;
                 }
 
-                // Company characters are joined without separators, e.g. "AB".
-                companyList += company;
-            }
+                // Writes the last group, which the loop never flushes. The list is never empty after
+                // at least one parsed entry.
+                if(companyList != string.Empty)
+                {
+                    tw.WriteLine(string.Format("[Task{0}]", taskNo));
+                    tw.WriteLine(string.Format("Name=UDS"));
+                    tw.WriteLine(string.Format("System={0}", system));
+                    tw.WriteLine(string.Format("Companies={0}", companyList));
+                    tw.WriteLine(string.Format("CopyPAYE={0}", copyPAYE));
+                    tw.WriteLine(string.Format("UpdatePDF={0}", updatePDF));
+                    tw.WriteLine(string.Format("ForceReindex={0}", forceReindex));
+                    taskNo++;
+                }
 
-            // Writes the last group, which the loop never flushes. The list is never empty after
-            // at least one parsed entry.
-            if(companyList != string.Empty)
-            {
-                tw.WriteLine(string.Format("[Task{0}]", taskNo));
-                tw.WriteLine(string.Format("Name=UDS"));
-                tw.WriteLine(string.Format("System={0}", system));
-                tw.WriteLine(string.Format("Companies={0}", companyList));
-                tw.WriteLine(string.Format("CopyPAYE={0}", copyPAYE));
-                tw.WriteLine(string.Format("UpdatePDF={0}", updatePDF));
-                tw.WriteLine(string.Format("ForceReindex={0}", forceReindex));
-                taskNo++;
+                tw.Close();
             }
-
-            tw.Close();
         }
     }
 }
