@@ -127,7 +127,7 @@ namespace Pegasus.Scheduler
             {
                 foreach (string setting in File.ReadAllLines(filename).Where(line => line.StartsWith(PrefixForOverride) && line.Contains("=")).ToArray())
                 {
-                    string[] parts = setting.Split('=');
+                    string[] parts = setting.Split(new[] { '=' }, 2);
 
                     apiControl.SetOverride(parts[0].Trim().Substring(PrefixForOverride.Length), parts[1].Trim());
                 }
@@ -163,7 +163,7 @@ namespace Pegasus.Scheduler
             {
                 foreach (string setting in File.ReadAllLines(filename).Where(line => line.StartsWith(PrefixForOverride) && line.Contains("=")).ToArray())
                 {
-                    string[] parts = setting.Split('=');
+                    string[] parts = setting.Split(new[] { '=' }, 2);
 
                     apiControl.SetOverride(parts[0].Trim().Substring(PrefixForOverride.Length), parts[1].Trim());
                 }

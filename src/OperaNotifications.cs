@@ -62,7 +62,7 @@ namespace Pegasus.Scheduler
                 switch (RepeatMode)
                 {
                     case 1: // single, baseDate MM/dd/yyyy
-                        return BaseDate == day.ToString("MM/dd/yyyy");
+                        return BaseDate == day.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
                     case 3: // weekly, days "1".."7" with 1 for Sunday
                         return Days.Contains(((int)day.DayOfWeek + 1).ToString());
                     case 4: // monthly, 31 day flags then a flag for the last day

@@ -20,6 +20,7 @@ namespace Pegasus.Scheduler
         private static TimeSpan intervalBusy = TimeSpan.FromSeconds(0.1);
         private static TimeSpan intervalIdle = TimeSpan.FromSeconds(9);
         private static TimeSpan intervalNever = TimeSpan.FromMilliseconds(-1);
+        private static bool queueEnabled;
 
         #endregion
 
@@ -30,47 +31,70 @@ namespace Pegasus.Scheduler
             workerTimer = new Timer(Run);
             worker = new BackgroundWorker();
             worker.DoWork += DoRunAsync;
+            queueEnabled = true;
             workerTimer.Change(intervalFirst, intervalNever);
         }
 
         internal static void DisableQueue()
         {
+            queueEnabled = false;
             workerTimer?.Change(intervalNever, intervalNever);
         }
 
         private static void Run(object state)
         {
             workerTimer.Change(intervalNever, intervalNever);
-            worker.RunWorkerAsync();
+            // A pass that was running when the queue was disabled may have set the timer again.
+            if (queueEnabled)
+            {
+                // The pass that set the timer may not have ended yet.
+                if (worker.IsBusy)
+                {
+                    workerTimer.Change(intervalBusy, intervalNever);
+                }
+                else
+                {
+                    worker.RunWorkerAsync();
+                }
+            }
         }
 
         private static void DoRunAsync(object sender, DoWorkEventArgs eventArgs)
         {
-            Context context = ContextWrapper.NewContext();
-
-            if (context.QueuedTasks.Any(x => x.Enabled))
+            using (Context context = ContextWrapper.NewContext())
             {
-                QueuedTask task = context.QueuedTasks.Include(t => t.Task)
-                    .Where(x=>x.Enabled)
-                    .OrderBy(x => x.Sequence)
-                    .First();
+                try
+                {
+                    if (context.QueuedTasks.Any(x => x.Enabled))
+                    {
+                        QueuedTask task = context.QueuedTasks.Include(t => t.Task)
+                            .Where(x=>x.Enabled)
+                            .OrderBy(x => x.Sequence)
+                            .First();
 
-                TasksManager.RunTaskNow(task.Task.Name, false);
+                        TasksManager.RunTaskNow(task.Task.Name, false);
 
-                task.Task.Mode = "U";
-                task.Task.PlannedTask = null;
+                        task.Task.Mode = "U";
+                        task.Task.PlannedTask = null;
 
-                //Remove task from queue once it starts running
-                context.QueuedTasks.Remove(task);
-                context.SaveChanges();
+                        //Remove task from queue once it starts running
+                        context.QueuedTasks.Remove(task);
+                        context.SaveChanges();
 
-                // If a queued task is very long running, this will give it the chance to finish.
-                // This would mean that the begin time shown in the summary reduced.
-                workerTimer.Change(intervalBusy, intervalNever);
-            }
-            else
-            {
-                workerTimer.Change(intervalIdle, intervalNever);
+                        // If a queued task is very long running, this will give it the chance to finish.
+                        // This would mean that the begin time shown in the summary reduced.
+                        workerTimer.Change(intervalBusy, intervalNever);
+                    }
+                    else
+                    {
+                        workerTimer.Change(intervalIdle, intervalNever);
+                    }
+                }
+                catch (Exception)
+                {
+                    // A failed pass waits as an idle one does, so the queue carries on.
+                    workerTimer.Change(intervalIdle, intervalNever);
+                }
             }
         }
 

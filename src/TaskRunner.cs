@@ -81,6 +81,7 @@ namespace Pegasus.Scheduler
       {
         Status = "F";
         StatusText = Utilities.GetLastError();
+        LastResultLevel = Status;
       }
       else
       {
@@ -180,56 +181,61 @@ namespace Pegasus.Scheduler
       {
         try
         {
-          StreamReader sr = new StreamReader(resultsFile);
-          string line;
-          while ((line = sr.ReadLine()) != null)
+          using (StreamReader sr = new StreamReader(resultsFile))
           {
-            if (line.ToUpper() == "RESULTS=PASS")
-              passCount++;
-            if (line.ToUpper() == "RESULTS=WARNING")
-              warningCount++;
-            if (line.ToUpper() == "RESULTS=FAIL")
-              failCount++;
-            if (line.StartsWith("REPORT=", StringComparison.InvariantCultureIgnoreCase))
-              reportName = line.Substring(7);
-          }
-
-          // With no result lines, status keeps the value passed in, which is empty when called
-          // from RunIt.
-          if (passCount + warningCount + failCount == 0)
-          {
-            logFile = "*TaskResults.ini contained no results";
-            statusText = "*TaskResults.ini contained no results";
-          }
-          else
-          {
-            // A report name starting with "*" is a message in its own right rather than a file
-            // under History.
-            if (reportName.StartsWith("*"))
+            string line;
+            while ((line = sr.ReadLine()) != null)
             {
-              logFile = reportName;
-              statusText = reportName;
+              if (line.ToUpper() == "RESULTS=PASS")
+                passCount++;
+              if (line.ToUpper() == "RESULTS=WARNING")
+                warningCount++;
+              if (line.ToUpper() == "RESULTS=FAIL")
+                failCount++;
+              if (line.StartsWith("REPORT=", StringComparison.InvariantCultureIgnoreCase))
+                reportName = line.Substring(7);
+            }
+
+            // With no result lines, status keeps the value passed in, which is empty when called
+            // from RunIt.
+            if (passCount + warningCount + failCount == 0)
+            {
+              logFile = "*TaskResults.ini contained no results";
+              statusText = "*TaskResults.ini contained no results";
             }
             else
             {
-              // An empty report name here would open the History folder itself and land in the
-              // catch below as a failure.
-              StreamReader srr = new StreamReader(Path.Combine(dataPath, "History", reportName));
-              string reportText = srr.ReadToEnd();
+              // A report name starting with "*" is a message in its own right rather than a file
+              // under History.
+              if (reportName.StartsWith("*"))
+              {
+                logFile = reportName;
+                statusText = reportName;
+              }
+              else
+              {
+                // An empty report name here would open the History folder itself and land in the
+                // catch below as a failure.
+                string reportText;
+                using (StreamReader srr = new StreamReader(Path.Combine(dataPath, "History", reportName)))
+                {
+                  reportText = srr.ReadToEnd();
+                }
 
-              statusText = reportName;
-              logFile = reportText;
+                statusText = reportName;
+                logFile = reportText;
+              }
+              if (failCount > 0)
+                status = "F";
+              else if (warningCount > 0)
+                status = "W";
+              else
+                status = "P";
             }
-            if (failCount > 0)
-              status = "F";
-            else if (warningCount > 0)
-              status = "W";
-            else
-              status = "P";
-          }
           
-          sr.Close();
-          sr.Dispose();
+            sr.Close();
+            sr.Dispose();
+          }
         }
         catch (Exception err)
         {

@@ -183,6 +183,11 @@ namespace Pegasus.Scheduler
                                 .Include("TaskParams")
                                 .Include("PlannedTask")
                                 .First(x => x.TaskId == taskID);
+                            // A task that was queued until now has no planned row yet.
+                            if (loadTask.PlannedTask.Count == 0)
+                            {
+                                loadTask.PlannedTask.Add(new PlannedTask());
+                            }
                         }
 
                         // Reads PlannedTask only on the planned path, where it was included. When
@@ -468,17 +473,17 @@ namespace Pegasus.Scheduler
             {
                 case "single":
                     repeatMode = 1;
-                    baseDate = System.DateTime.ParseExact(taskSchedDays, "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture).ToString("MM/dd/yyyy");
+                    baseDate = System.DateTime.ParseExact(taskSchedDays, "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
                     break;
                 case "weekdays":
                     repeatMode = 3;
                     days = RemapWeekDays(taskSchedDays);
-                    baseDate = System.DateTime.Now.ToString("MM/dd/yyyy");
+                    baseDate = System.DateTime.Now.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
                     break;
                 case "monthdays":
                     repeatMode = 4;
                     days = RemapMonthDays(taskSchedDays);
-                    baseDate = System.DateTime.Now.ToString("MM/dd/yyyy");
+                    baseDate = System.DateTime.Now.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
                     break;
                 case "queued":
                     break;

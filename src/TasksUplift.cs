@@ -207,10 +207,8 @@ namespace Pegasus.Scheduler
                             // The most recent log entry is L, the rest are written with H (History) to the event log.
                             logEvent = new TaskEvent();
                             context.TaskEvents.Add(logEvent);
-                            // The history timestamps use a 12-hour "hh" field with no AM/PM
-                            // marker, so an hour above 12 throws FormatException and aborts the
-                            // whole task save.
-                            logEvent.When = DateTime.ParseExact(childNode.Attributes["when"].Value, "dd/MM/yyyy hh:mm:ss", CultureInfo.InvariantCulture);
+                            // The history timestamps have a 24-hour "HH" field.
+                            logEvent.When = DateTime.ParseExact(childNode.Attributes["when"].Value, "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
                             logEvent.Task = loadTask;
 
                             int fail = int.Parse(childNode.Attributes["fail"].Value);
@@ -246,7 +244,7 @@ namespace Pegasus.Scheduler
                                 string loadFilename = Path.Combine(Utilities.GetSchedulerSetting("DataPath"), "History", report);
                                 if (File.Exists(loadFilename))
                                 {
-                                    report = new StreamReader(loadFilename).ReadToEnd();
+                                    report = File.ReadAllText(loadFilename);
                                 }
                             }
 

@@ -80,7 +80,7 @@ namespace Pegasus.Scheduler
             using (TaskService ts = new TaskService())
             {
                 // Need a date so that the time can be parsed into a DateTime object, will not be used.
-                var runTime = DateTime.ParseExact(DateTime.Now.ToString("dd/MM/yyyy") + " " + time, "dd/MM/yyyy HH:mm",
+                var runTime = DateTime.ParseExact(DateTime.Now.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) + " " + time, "dd/MM/yyyy HH:mm",
                     CultureInfo.InvariantCulture);
 
                      
@@ -119,7 +119,7 @@ namespace Pegasus.Scheduler
             using (TaskService ts = new TaskService())
             {
                 // Need a date so that the time can be parsed into a DateTime object, will not be used.
-                var runTime = DateTime.ParseExact(DateTime.Now.ToString("dd/MM/yyyy") + " " + time, "dd/MM/yyyy HH:mm",
+                var runTime = DateTime.ParseExact(DateTime.Now.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) + " " + time, "dd/MM/yyyy HH:mm",
                     CultureInfo.InvariantCulture);
 
                 // Allow the user to enter 1,10,20,30, or Last.

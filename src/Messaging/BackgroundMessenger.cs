@@ -144,75 +144,77 @@ namespace Pegasus.Scheduler.Messaging
       var altered = new List<int>();
       var commonAttachments = new List<SMTPAttach>();
       var lastBatchId = -1;
-      var context = ContextWrapper.NewContext();
-
-      intervalNext = intervalBusy; // This will be overridden below (maybe)
-
-      if (context.MessageItems.Any(x => x.Status == "R"))
+      using (var context = ContextWrapper.NewContext())
       {
-        var items = context.MessageItems.
-                           Include("MessageContents").
-                           Include("MessageBatch").
-                           Include("MessageBatch.MessageBatchContents").
-                           Where(x => 
-                                 x.Status == "R" && 
-                                 x.HoldOther == null && 
-                                 x.HoldUntil < DateTime.Now).
-                                 OrderBy(o => o.MessageBatch.MessageBatchId).
-                                 Take(maxMessagesToGetAtOneTime).ToList();
 
-        if (items.Count == 0) // Last time around, the queue was empty. No point in running the job frequently until there are messages
-        { 
-          intervalNext = intervalIdle;
-        }
-        else
+        intervalNext = intervalBusy; // This will be overridden below (maybe)
+
+        if (context.MessageItems.Any(x => x.Status == "R"))
         {
-          var abandon = false;
+          var items = context.MessageItems.
+                             Include("MessageContents").
+                             Include("MessageBatch").
+                             Include("MessageBatch.MessageBatchContents").
+                             Where(x => 
+                                   x.Status == "R" && 
+                                   x.HoldOther == null && 
+                                   x.HoldUntil < DateTime.Now).
+                                   OrderBy(o => o.MessageBatch.MessageBatchId).
+                                   Take(maxMessagesToGetAtOneTime).ToList();
 
-          foreach (var item in items)
+          if (items.Count == 0) // Last time around, the queue was empty. No point in running the job frequently until there are messages
+          { 
+            intervalNext = intervalIdle;
+          }
+          else
           {
-            if (!abandon)
+            var abandon = false;
+
+            foreach (var item in items)
             {
-              if (item.MessageBatch.MessageBatchId != lastBatchId)
+              if (!abandon)
               {
-                commonAttachments = new List<SMTPAttach>();
-                if (item.MessageBatch.MessageBatchContents != null)
+                if (item.MessageBatch.MessageBatchId != lastBatchId)
                 {
-                  commonAttachments.AddRange(item.MessageBatch.MessageBatchContents.Select(x=> new SMTPAttach(x.Name, x.Content)));
+                  commonAttachments = new List<SMTPAttach>();
+                  if (item.MessageBatch.MessageBatchContents != null)
+                  {
+                    commonAttachments.AddRange(item.MessageBatch.MessageBatchContents.Select(x=> new SMTPAttach(x.Name, x.Content)));
+                  }
+                  lastBatchId = item.MessageBatch.MessageBatchId;
                 }
-                lastBatchId = item.MessageBatch.MessageBatchId;
-              }
 
-              var status = SendOneItem(item, context, commonAttachments);
+                var status = SendOneItem(item, context, commonAttachments);
 
-              if (status == "F" || ConfigurationManager.ServiceStopping)
-              {
-                abandon = true;
-              }
+                if (status == "F" || ConfigurationManager.ServiceStopping)
+                {
+                  abandon = true;
+                }
 
-              if (status == "F")
-              {
-                intervalNext = intervalIdle; // Probably pointless trying again too soon (if it was actually successful)
-              }
+                if (status == "F")
+                {
+                  intervalNext = intervalIdle; // Probably pointless trying again too soon (if it was actually successful)
+                }
 
-              if (emailServerType == "MSGraph" && intervalNext == intervalNever) // We're calling an API to send these, so space them out
-              {
-                Thread.Sleep(GraphSpacingMilliseconds);
-              }
+                if (emailServerType == "MSGraph" && intervalNext == intervalBusy) // We're calling an API to send these, so space them out
+                {
+                  Thread.Sleep(GraphSpacingMilliseconds);
+                }
 
-              if (!altered.Contains(item.MessageBatch.MessageBatchId))
-              {
-                altered.Add(item.MessageBatch.MessageBatchId);
+                if (!altered.Contains(item.MessageBatch.MessageBatchId))
+                {
+                  altered.Add(item.MessageBatch.MessageBatchId);
+                }
               }
             }
           }
-        }
-        context.SaveChanges();
-        if (altered.Count > 0)
-        {
-          foreach (var alteredId in altered)
+          context.SaveChanges();
+          if (altered.Count > 0)
           {
-            MessagesManager.RecalcMessageBatch(alteredId);
+            foreach (var alteredId in altered)
+            {
+              MessagesManager.RecalcMessageBatch(alteredId);
+            }
           }
         }
       }

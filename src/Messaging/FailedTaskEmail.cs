@@ -84,7 +84,7 @@ namespace Pegasus.Scheduler.Messaging
                 { "ToEmailAddress", SettingsManager.GetSetting(SettingGroupFTE, "ToEmailAddress") },
                 { "Priority", SettingsManager.GetSetting(SettingGroupFTE, "HighPriority") == "1" ? "H" : "N" },
                 { "Subject", HttpUtility.HtmlEncode($"Scheduler Task Failed – {TaskName} – {TaskDescription}") },
-                { "TaskName", TaskName },
+                { "TaskName", HttpUtility.HtmlEncode(TaskName) },
                 { "TaskDescription", HttpUtility.HtmlEncode(TaskDescription) },
                 { "TaskType", TaskType },
                 { "Owner", Owner },

@@ -26,71 +26,77 @@ namespace Pegasus.Scheduler.Messaging
   {
     internal static async Task<string> PostToHttp(string url, FormUrlEncodedContent content)
     {
-      var httpClient = new HttpClient();
-
-      try
+      using (var httpClient = new HttpClient())
       {
-        var response = await httpClient.PostAsync(url, content).ConfigureAwait(false);
 
-        if (!response.IsSuccessStatusCode)
+        try
         {
-          response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
-          return await response.Content.ReadAsStringAsync();
-        } 
+          var response = await httpClient.PostAsync(url, content).ConfigureAwait(false);
+
+          if (!response.IsSuccessStatusCode)
+          {
+            response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+            return await response.Content.ReadAsStringAsync();
+          } 
         
-        return await response.Content.ReadAsStringAsync();
-      }
-      catch (Exception ex)
-      {
-        return (ex.Message);
+          return await response.Content.ReadAsStringAsync();
+        }
+        catch (Exception ex)
+        {
+          return (ex.Message);
+        }
       }
     }
  
    internal static async Task<string> PostToHttp(string url, StringContent content, string accessToken)
     {
-      var httpClient = new HttpClient();
-      httpClient.DefaultRequestHeaders.Clear();
-      httpClient.DefaultRequestHeaders.Accept.Clear();
-      httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-      httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
-      try
+      using (var httpClient = new HttpClient())
       {
-        var response = await httpClient.PostAsync(url, content).ConfigureAwait(false); 
-        
-        if (!response.IsSuccessStatusCode)
+        httpClient.DefaultRequestHeaders.Clear();
+        httpClient.DefaultRequestHeaders.Accept.Clear();
+        httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+        httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
+        try
         {
-          response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+          var response = await httpClient.PostAsync(url, content).ConfigureAwait(false); 
+        
+          if (!response.IsSuccessStatusCode)
+          {
+            response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+            return await response.Content.ReadAsStringAsync();
+          }
+
           return await response.Content.ReadAsStringAsync();
         }
-
-        return await response.Content.ReadAsStringAsync();
-      }
-      catch (Exception ex)
-      {
-        return (ex.Message);
+        catch (Exception ex)
+        {
+          return (ex.Message);
+        }
       }
     }
   
     internal static async Task<string> GetFromHttp(string url, string accessToken)
     {
-      var httpClient = new HttpClient();
-      try {
-        httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken); 
-        httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-        var response = await httpClient.GetAsync(url).ConfigureAwait(false)
-;
+      using (var httpClient = new HttpClient())
+      {
+        try {
+          httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken); 
+          httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+          var response = await httpClient.GetAsync(url).ConfigureAwait(false)
+  ;
 
-        if (!response.IsSuccessStatusCode)
-        {
-          response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+          if (!response.IsSuccessStatusCode)
+          {
+            response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+            return await response.Content.ReadAsStringAsync();
+          }
+
           return await response.Content.ReadAsStringAsync();
         }
-
-        return await response.Content.ReadAsStringAsync();
-      }
-      catch (Exception ex)
-      {
-        return (ex.Message);
+        catch (Exception ex)
+        {
+          return (ex.Message);
+        }
       }
     }
 

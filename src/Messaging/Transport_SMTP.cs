@@ -65,6 +65,7 @@ namespace Pegasus.Scheduler.Messaging
         }
         catch (Exception ex)
         {
+          DestroyClient();
           meancrap = "*";
 
           for (Exception x = ex; x != null; x = x.InnerException)
@@ -103,9 +104,11 @@ namespace Pegasus.Scheduler.Messaging
             client.Credentials = new NetworkCredential(userName, password);
           }
         
-          var mail = new MailMessage();
-          MessageUtilities.PrepareMessage(senderAddress, senderDisplay, recipient, null, subject, body, null, null, mail);
-          client.Send(mail);
+          using (var mail = new MailMessage())
+          {
+            MessageUtilities.PrepareMessage(senderAddress, senderDisplay, recipient, null, subject, body, null, null, mail);
+            client.Send(mail);
+          }
         }
       }
       catch (Exception e)
@@ -124,12 +127,12 @@ namespace Pegasus.Scheduler.Messaging
 
     void IDisposable.Dispose()
     {
-      client = null;
+      DestroyClient();
     }
 
     public void Reset()
     {
-      client = null;
+      DestroyClient();
     }
   }
 }

@@ -218,7 +218,7 @@ namespace Pegasus.Scheduler.Security
 
         private static byte[] ToCompressedByteArray(this string source)
         {
-            using (var input = new MemoryStream(Encoding.ASCII.GetBytes(source)))
+            using (var input = new MemoryStream(Encoding.UTF8.GetBytes(source)))
             {
                 using (var output = new MemoryStream())
                 {

@@ -36,6 +36,11 @@ namespace Pegasus.Scheduler.Transformation
         private static BackgroundWorker worker;
 
         /// <summary>
+        /// Cleared when the service stops, so a pass that is still running does not start another.
+        /// </summary>
+        private static bool transformationsEnabled;
+
+        /// <summary>
         /// Called at the start of the scheduler service.
         /// </summary>
         internal static void EnableTransformations()
@@ -52,6 +57,7 @@ namespace Pegasus.Scheduler.Transformation
             workerTimer = new Timer(Run);
             worker = new BackgroundWorker();
             worker.DoWork += new DoWorkEventHandler(DoRunAsync);
+            transformationsEnabled = true;
             workerTimer.Change(intervalFirst, intervalNever);
         }
 
@@ -60,6 +66,7 @@ namespace Pegasus.Scheduler.Transformation
         /// </summary>
         internal static void DisableTransformations()
         {
+            transformationsEnabled = false;
             workerTimer?.Change(intervalNever, intervalNever);
         }
 
@@ -72,8 +79,19 @@ namespace Pegasus.Scheduler.Transformation
             // Resume after worker tasks completes or fails.
             workerTimer.Change(intervalNever, intervalNever); 
 
-            // Fire and forget, no user feedback.
-            worker.RunWorkerAsync();
+            if (transformationsEnabled)
+            {
+                // The pass that set the timer may not have ended yet.
+                if (worker.IsBusy)
+                {
+                    workerTimer.Change(intervalBusy, intervalNever);
+                }
+                else
+                {
+                    // Fire and forget, no user feedback.
+                    worker.RunWorkerAsync();
+                }
+            }
         }
 
         private static String lastLoggedError = string.Empty;
@@ -82,44 +100,55 @@ namespace Pegasus.Scheduler.Transformation
         {
             try
             {
-                var db = ContextWrapper.NewContext();
-                // Only content in state T whose message item is not X is picked up, one item per
-                // pass; a busy interval follows so the rest of the queue drains quickly.
-                if (db.MessageContents.Include("MessageItem").Any(x => x.Status == "T" && x.MessageItem.Status!="X"))
+                using (var db = ContextWrapper.NewContext())
                 {
-                    var content = db.MessageContents.Include("MessageItem").Include("MessageItem.MessageBatch").First(x => x.Status == "T" && x.MessageItem.Status != "X");
-
-                    var tx = new Transformer();
-                    string status = string.Empty;
-                    string statusText = string.Empty;
-                    byte[] contentOut;
-                    var success = tx.Transform(content.CurrentFormat, content.DesiredFormat, content.Content, out contentOut, out status, out statusText);
-                    content.Status = status;
-                    content.StatusText = statusText;
-                    if (success)
+                    // Only content in state T whose message item is not X is picked up, one item per
+                    // pass; a busy interval follows so the rest of the queue drains quickly.
+                    if (db.MessageContents.Include("MessageItem").Any(x => x.Status == "T" && x.MessageItem.Status!="X"))
                     {
-                        content.Content = contentOut;
-                        content.CurrentFormat = content.DesiredFormat;
-                        if (content.SaveAs != null)
+                        var content = db.MessageContents.Include("MessageItem").Include("MessageItem.MessageBatch").First(x => x.Status == "T" && x.MessageItem.Status != "X");
+
+                        var tx = new Transformer();
+                        string status = string.Empty;
+                        string statusText = string.Empty;
+                        byte[] contentOut;
+                        var success = tx.Transform(content.CurrentFormat, content.DesiredFormat, content.Content, out contentOut, out status, out statusText);
+                        content.Status = status;
+                        content.StatusText = statusText;
+                        if (success)
                         {
-                            // SaveAs writes the converted bytes to disk before the database save,
-                            // so the file can exist even if SaveChanges later fails.
-                            File.WriteAllBytes(content.SaveAs, content.Content);
+                            content.Content = contentOut;
+                            content.CurrentFormat = content.DesiredFormat;
+                            if (content.SaveAs != null)
+                            {
+                                // SaveAs writes the converted bytes to disk before the database save,
+                                // so the file can exist even if SaveChanges later fails. A file that
+                                // can't be written fails the content, so it is not picked again.
+                                try
+                                {
+                                    File.WriteAllBytes(content.SaveAs, content.Content);
+                                }
+                                catch (Exception ex)
+                                {
+                                    content.Status = "F";
+                                    content.StatusText = ex.Message;
+                                }
+                            }
                         }
+
+                        RecalcMessageItem(content.MessageItem);
+
+                        db.SaveChanges();
+
+                        // The batch is recalculated after SaveChanges so that it sees the stored item
+                        // status.
+                        Messaging.MessagesManager.RecalcMessageBatch(content.MessageItem.MessageBatch.MessageBatchId);
+                        workerTimer.Change(intervalBusy, intervalNever);
                     }
-
-                    RecalcMessageItem(content.MessageItem);
-
-                    db.SaveChanges();
-
-                    // The batch is recalculated after SaveChanges so that it sees the stored item
-                    // status.
-                    Messaging.MessagesManager.RecalcMessageBatch(content.MessageItem.MessageBatch.MessageBatchId);
-                    workerTimer.Change(intervalBusy, intervalNever);
-                }
-                else
-                {
-                    workerTimer.Change(intervalIdle, intervalNever);
+                    else
+                    {
+                        workerTimer.Change(intervalIdle, intervalNever);
+                    }
                 }
             }
             catch (Exception ex)

@@ -211,7 +211,8 @@ namespace Pegasus.Scheduler.Transformation
 
             foreach (IHTMLElement element in xdoc2.all)
             {
-                if (element.innerHTML.StartsWith("<!-- papersize"))
+                // An empty element such as br or meta has no inner HTML.
+                if (element.innerHTML != null && element.innerHTML.StartsWith("<!-- papersize"))
                 {
                     return element.innerHTML.Substring(0, element.innerHTML.IndexOf("-->") + 3);
                 }

@@ -92,6 +92,12 @@ namespace Pegasus.Scheduler.Tests
 
             Assert.Equal("E401=Authentication failure", Run(false, "Dps.Query", Dps("dps-user", "wrong", "", "")));
             Assert.Equal("E400=Invalid FromIndex or FromDate", Run(false, "Dps.Query", Dps("dps-user", "secret", "x", "")));
+
+            // A long password with non-ASCII characters is kept whole, so the token is used again.
+            string password = "pässwörd" + new string('x', 1000);
+            Run(true, "Dps.Query", Dps("dps-long", password, "", ""));
+            Run(true, "Dps.Query", Dps("dps-long", password, "", ""));
+            Assert.Equal(2, Directory.GetFiles(Path.Combine(folder, "gateway"), "*.token").Length);
         }
 
         [Fact]

@@ -101,6 +101,13 @@ namespace Pegasus.Scheduler.Tests
             byte[] locked = Bytes(message, "locked.pdf");
             Assert.Throws<BadPasswordException>(() => new PdfReader(locked));
             Assert.True(new PdfReader(locked, Encoding.ASCII.GetBytes("Pw1")).IsEncrypted());
+
+            // Sends to the Graph API are spaced out.
+            before = Directory.GetFiles(graph.Folder);
+            batch = Create(Control("N", "<To ref=\"G2\"><Add>g@x.test</Add></To><To ref=\"G3\"><Add>h@x.test</Add></To>", sender: "sales@firm.test"), new Dictionary<string, string> { { "Body", "<p>Hi</p>" } });
+            WaitFor(() => service.Client.GetBatchStatusCounts(batch), "0,0,2,0,0");
+            DateTime[] times = Directory.GetFiles(graph.Folder).Except(before).Select(File.GetLastWriteTime).OrderBy(t => t).ToArray();
+            Assert.True((times[1] - times[0]).TotalSeconds > 1.5);
         }
 
         [Fact]

@@ -92,7 +92,8 @@ namespace Pegasus.Scheduler.Tests
                 $"<Tasks><Task name=\"{LegacyTask}\" description=\"Old\"><Type>TidyS</Type><Schedule mode=\"Weekdays\" time=\"09:00\"/>" +
                 $"<Params><Param name=\"Enabled\">1</Param><Param name=\"Option\">{option}</Param></Params></Task></Tasks>");
             File.WriteAllText(Path.Combine(DataPath, "TaskResults.xml"),
-                $"<Tasks><Task name=\"{LegacyTask}\"><Run when=\"01/02/2020 09:30:00\" fail=\"0\" warn=\"1\" pass=\"3\" results=\"Done\" report=\"*inline\"/></Task></Tasks>");
+                $"<Tasks><Task name=\"{LegacyTask}\"><Run when=\"31/01/2020 14:30:00\" fail=\"1\" warn=\"0\" pass=\"0\" results=\"Failed\" report=\"*earlier\"/>" +
+                $"<Run when=\"01/02/2020 09:30:00\" fail=\"0\" warn=\"1\" pass=\"3\" results=\"Done\" report=\"*inline\"/></Task></Tasks>");
         }
 
         /// <summary>

@@ -59,6 +59,7 @@ namespace Pegasus.Scheduler.Tests
             Assert.Contains("<Schedule mode=\"Weekdays\" time=\"09:00\" enabled=\"1\"/>", task);
             int id = int.Parse(System.Text.RegularExpressions.Regex.Match(task, "id=\"(\\d+)\"").Groups[1].Value);
             Assert.Contains("results=\"Warning\" report=\"*inline\"", service.Client.GetTaskHistory(id, true));
+            Assert.Contains("14:30:00\" results=\"Fail\" report=\"*earlier\"", service.Client.GetTaskHistory(id, false));
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using Microsoft.Win32.TaskScheduler;
 using Pegasus.Scheduler.EF;
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security;
@@ -52,6 +53,20 @@ namespace Pegasus.Scheduler.Tests
         [Fact]
         public void SaveTaskRegistersPlannedTasksWithNotificationsAndReplacesThem()
         {
+            // The service's threads take a culture whose date separator is a dot.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                SavePlannedTasks();
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
+        }
+
+        private void SavePlannedTasks()
+        {
             Assert.Equal("True", Save("Plan", "TidyS", Planned, "Notify=Message only|Going down;NotificationScope=Plan;Companies=01A"));
             XElement task = List("name=Plan").Single();
             Assert.Equal("weekdays", (string)task.Element("Schedule").Attribute("mode"));
@@ -76,6 +91,11 @@ namespace Pegasus.Scheduler.Tests
             Assert.DoesNotContain("\tPlan\t", Notifications);
             Save("Plan", "TidyS", "mode=\"single\" days=\"25/12/2030\" time=\"14:30\" enabled=\"0\"", "Notify=None;Companies=01A", Id("Plan").ToString());
             Assert.False(File.Exists(Registration("Plan")));
+
+            // A task that was queued is planned when saved again with a schedule.
+            Save("Requeued", "TidyS", "mode=\"queued\" band=\"R\" enabled=\"0\"", "Companies=01A");
+            Assert.Equal("True", Save("Requeued", "TidyS", Planned, "Companies=01A", Id("Requeued").ToString()));
+            Assert.True(File.Exists(Registration("Requeued")));
         }
 
         [Fact]
@@ -166,6 +186,7 @@ namespace Pegasus.Scheduler.Tests
             Save("Warn", "*Custom", Planned, "INI=[Task1]~Result=WARNING");
             Save("Fail", "*Custom", Planned, "INI=[Task1]~Result=FAIL");
             Save("Suspended", "*Custom", Planned.Replace("enabled=\"1\"", "enabled=\"0\""), "INI=[Task1]");
+            Save("Missing", "*Custom", Planned, "EXE=/nowhere/Missing.exe");
 
             string Chain(string name, string steps, string result)
             {
@@ -180,6 +201,9 @@ namespace Pegasus.Scheduler.Tests
             string log = Chain("Chain SE", "Pass|SE,Warn|SE,Fail|SE,Pass|SE", "Fail");
             Assert.Contains("Step \"Pass\" was skipped because previous step \"Fail\" failed", log);
             Assert.Contains("Stopped Chain early", log);
+            // A step whose program can't start has failed.
+            log = Chain("Chain unstarted", "Missing|SE,Pass|SE", "Fail");
+            Assert.Contains("Step \"Pass\" was skipped because previous step \"Missing\" failed", log);
             // SW stops after a warning.
             log = Chain("Chain SW", "Warn|SW,Pass|SW", "Warning");
             Assert.Contains("Step \"Pass\" was skipped because previous step \"Warn\" completed with warnings", log);
@@ -210,6 +234,19 @@ namespace Pegasus.Scheduler.Tests
             Assert.Equal("False", service.Client.TaskIsRunning(Id("Queued first")));
             Assert.True((int)History("Queued first").Single().Attribute("id") < (int)History("Queued second").Single().Attribute("id"));
             Assert.Equal("Unplanned", (string)List("name=Queued second").Single().Element("Schedule").Attribute("mode"));
+        }
+
+        [Fact]
+        public void QueueCarriesOnAfterAPassThatFails()
+        {
+            // A task of an unknown type makes the queue's pass throw; put right, it runs.
+            Save("Mistyped", "Bogus", "mode=\"queued\" band=\"M\" enabled=\"1\"", string.Empty);
+            Thread.Sleep(10000);
+            Save("Mistyped", "*Custom", "mode=\"queued\" band=\"M\" enabled=\"1\"", "INI=[Task1]", Id("Mistyped").ToString());
+            var watch = Stopwatch.StartNew();
+            while (History("Mistyped").Length == 0 && watch.Elapsed.TotalSeconds < 25)
+                Thread.Sleep(250);
+            Assert.Single(History("Mistyped"));
         }
 
         [Fact]
